@@ -95,7 +95,7 @@ namespace BiomeBarrier
 
         private void OnDestroy()
         {
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(GUID);
         }
 
         private static float _nextMsg;
