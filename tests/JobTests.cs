@@ -214,8 +214,7 @@ namespace BiomeBarrier.Tests
             game.Run(0.1f);
             Assert.Equal(2, ConfigSync.BiomesAhead);
 
-            UnityEngine.Object.Destroy(client.gameObject);
-            ZNet.instance = null;
+            UnityEngine.Object.Destroy(client.gameObject); // offline: no ZNet.instance
             game.Run(0.1f);
             Assert.Equal(0, ConfigSync.BiomesAhead);
         }
