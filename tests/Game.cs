@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 // The plug-in's state is static: one test at a time.
@@ -55,6 +56,13 @@ namespace BiomeBarrier.Tests
             ship.GetComponent<Rigidbody>().linearVelocity = new Vector3(8f, 0f, 0f);
             return ship;
         }
+
+        /// <summary>The plug-in's overlay: the large map image's child.</summary>
+        public static RawImage LargeMapOverlay() => Minimap.instance.m_mapImageLarge.GetComponentsInChildren<RawImage>(true)[1];
+
+        /// <summary>The overlay's pixel over world (x, z): 1024 cells of 20 m.</summary>
+        public static Color32 Pixel(RawImage overlay, float x, float z) =>
+            ((Texture2D)overlay.texture).GetPixels32()[(int)((z + 10240f) / 20f) * 1024 + (int)((x + 10240f) / 20f)];
 
         public void Dispose()
         {

@@ -126,10 +126,6 @@ namespace BiomeBarrier.Tests
             Assert.False(wall.activeSelf);
         }
 
-        /// <summary>The overlay's pixel over world (x, z): 1024 cells of 20 m.</summary>
-        internal static Color32 Pixel(RawImage overlay, float x, float z) =>
-            ((Texture2D)overlay.texture).GetPixels32()[(int)((z + 10240f) / 20f) * 1024 + (int)((x + 10240f) / 20f)];
-
         [Fact]
         public void Map_overlay_hatches_explored_locked_ground_and_edges_it()
         {
@@ -139,15 +135,15 @@ namespace BiomeBarrier.Tests
             map.m_mode = Minimap.MapMode.Large;
             map.m_mapImageLarge.uvRect = new Rect(0.25f, 0.25f, 0.5f, 0.5f);
             game.Run(6.1f);
-            RawImage overlay = map.m_mapImageLarge.GetComponentsInChildren<RawImage>(true)[1];
+            RawImage overlay = Game.LargeMapOverlay();
             Assert.True(overlay.enabled);
             Assert.Equal(map.m_mapImageLarge.uvRect, overlay.uvRect);
 
-            Color32 fill = CfgMapFill.Value, inside = Pixel(overlay, 150f, -100f);
+            Color32 fill = CfgMapFill.Value, inside = Game.Pixel(overlay, 150f, -100f);
             Assert.Equal((fill.r, fill.g, fill.b), (inside.r, inside.g, inside.b));
             Assert.NotEqual(0, inside.a);
-            Assert.Equal(0, Pixel(overlay, 50f, -100f).a);
-            Assert.Equal((Color32)CfgMapBorder.Value, Pixel(overlay, 110f, -100f));
+            Assert.Equal(0, Game.Pixel(overlay, 50f, -100f).a);
+            Assert.Equal((Color32)CfgMapBorder.Value, Game.Pixel(overlay, 110f, -100f));
         }
 
         [Fact]

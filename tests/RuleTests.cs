@@ -102,11 +102,11 @@ namespace BiomeBarrier.Tests
             var map = Minimap.instance;
             map.m_mode = Minimap.MapMode.Large;
             game.Run(0.1f);
-            var overlay = map.m_mapImageLarge.GetComponentsInChildren<UnityEngine.UI.RawImage>(true)[1];
-            Assert.Equal(0, JobTests.Pixel(overlay, 150f, -1000f).a);
+            var overlay = Game.LargeMapOverlay();
+            Assert.Equal(0, Game.Pixel(overlay, 150f, -1000f).a);
             CfgShowThroughFog.Value = true;
             game.Run(0.1f);
-            Assert.NotEqual(0, JobTests.Pixel(overlay, 150f, -1000f).a);
+            Assert.NotEqual(0, Game.Pixel(overlay, 150f, -1000f).a);
         }
 
         [Fact]
