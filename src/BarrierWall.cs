@@ -26,7 +26,7 @@ namespace BiomeBarrier
         /// Midpoint of the closest wall segment, lifted 1.5 m above the higher of ground and water
         /// level; meaningful only while HasNearest is true.
         /// </summary>
-        internal UnityEngine.Vector3 NearestPoint;
+        internal Vector3 NearestPoint;
 
         private GameObject _go;
         private Mesh _mesh;
@@ -37,14 +37,14 @@ namespace BiomeBarrier
         /// </summary>
         private float _nextRebuild;
 
-        private readonly List<UnityEngine.Vector3> _verts = new List<UnityEngine.Vector3>();
+        private readonly List<Vector3> _verts = new List<Vector3>();
         /// <summary>
         /// _baseUv holds each vertex's unscrolled UV, and _uv is the per-frame scrolled copy; both
         /// match _verts in length once Rebuild finishes.
         /// </summary>
-        private readonly List<UnityEngine.Vector2> _baseUv = new List<UnityEngine.Vector2>();
-        private readonly List<UnityEngine.Vector2> _uv = new List<UnityEngine.Vector2>();
-        private readonly List<UnityEngine.Color> _cols = new List<UnityEngine.Color>();
+        private readonly List<Vector2> _baseUv = new List<Vector2>();
+        private readonly List<Vector2> _uv = new List<Vector2>();
+        private readonly List<Color> _cols = new List<Color>();
         private readonly List<int> _tris = new List<int>();
 
         // Scratch for the current rebuild, kept as fields so Seg can reach them.
@@ -143,7 +143,7 @@ namespace BiomeBarrier
                     var b = _baseUv[i];
                     // At t = 10 s each UV shifts by (0.5, 2.5); the Repeat wrap mode keeps the
                     // growing offsets tiling.
-                    _uv[i] = new UnityEngine.Vector2(b.x + t * 0.05f, b.y + t * 0.25f);
+                    _uv[i] = new Vector2(b.x + t * 0.05f, b.y + t * 0.25f);
                 }
                 _mesh.SetUVs(0, _uv);
             }
@@ -159,7 +159,7 @@ namespace BiomeBarrier
         /// center, then calls Seg for each boundary piece. Mesh data is written only after every
         /// segment is collected.
         /// </summary>
-        private void Rebuild(UnityEngine.Vector3 center)
+        private void Rebuild(Vector3 center)
         {
             _verts.Clear(); _baseUv.Clear(); _uv.Clear(); _cols.Clear(); _tris.Clear();
             HasNearest = false;
@@ -184,7 +184,7 @@ namespace BiomeBarrier
             for (int j = 0; j < w; j++)
                 for (int i = 0; i < w; i++)
                 {
-                    bool l = Gate.IsLocked(new UnityEngine.Vector3(Gate.CellCenter(cx + i), 0, Gate.CellCenter(cz + j)));
+                    bool l = Gate.IsLocked(new Vector3(Gate.CellCenter(cx + i), 0, Gate.CellCenter(cz + j)));
                     _grid[j * w + i] = l;
                     any |= l;
                 }
@@ -206,13 +206,13 @@ namespace BiomeBarrier
                         // into four 3 m pieces, each its own quad.
                         float x = Gate.CellMin(cx + i + 1), z0 = Gate.CellMin(cz + j);
                         for (int s = 0; s < 4; s++)
-                            Seg(new UnityEngine.Vector2(x, z0 + 12f * s / 4f), new UnityEngine.Vector2(x, z0 + 12f * (s + 1) / 4f), center, dist, wallH);
+                            Seg(new Vector2(x, z0 + 12f * s / 4f), new Vector2(x, z0 + 12f * (s + 1) / 4f), center, dist, wallH);
                     }
                     if (j < w - 1 && me != _grid[(j + 1) * w + i])
                     {
                         float z = Gate.CellMin(cz + j + 1), x0 = Gate.CellMin(cx + i);
                         for (int s = 0; s < 4; s++)
-                            Seg(new UnityEngine.Vector2(x0 + 12f * s / 4f, z), new UnityEngine.Vector2(x0 + 12f * (s + 1) / 4f, z), center, dist, wallH);
+                            Seg(new Vector2(x0 + 12f * s / 4f, z), new Vector2(x0 + 12f * (s + 1) / 4f, z), center, dist, wallH);
                     }
                 }
 
@@ -238,7 +238,7 @@ namespace BiomeBarrier
             float h = WorldGenerator.instance.GetHeight(x, z);
             // If the ground here is loaded, the two heights bound the range; otherwise only the
             // generator height is used, so lo equals hi.
-            if (ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(new UnityEngine.Vector3(x, 0, z), out float zh))
+            if (ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0, z), out float zh))
             {
                 lo = Mathf.Min(zh, h);
                 hi = Mathf.Max(zh, h);
@@ -248,12 +248,12 @@ namespace BiomeBarrier
         }
 
         // One quad per segment; the bottom sits BELOW local ground so there is no gap at its foot.
-        private void Seg(UnityEngine.Vector2 a, UnityEngine.Vector2 b, UnityEngine.Vector3 player, float viewDist, float height)
+        private void Seg(Vector2 a, Vector2 b, Vector3 player, float viewDist, float height)
         {
             // Distance is measured from the segment midpoint in the x-z plane; mid.y holds world
             // z.
             var mid = (a + b) * 0.5f;
-            float d = UnityEngine.Vector2.Distance(mid, new UnityEngine.Vector2(player.x, player.z));
+            float d = Vector2.Distance(mid, new Vector2(player.x, player.z));
             if (d > viewDist) return;
 
             // SmoothStep fade: d = 0 gives alpha 1, d = viewDist / 2 gives 0.5, and d = viewDist
@@ -267,7 +267,7 @@ namespace BiomeBarrier
                 HasNearest = true;
                 float waterLevel = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
                 GroundRange(mid.x, mid.y, out _, out float midHi);
-                NearestPoint = new UnityEngine.Vector3(mid.x, Mathf.Max(midHi, waterLevel) + 1.5f, mid.y);
+                NearestPoint = new Vector3(mid.x, Mathf.Max(midHi, waterLevel) + 1.5f, mid.y);
             }
 
             // The top of the wall is never below sea level.
@@ -280,13 +280,13 @@ namespace BiomeBarrier
             float bottom = Mathf.Min(midLo, Mathf.Min(aLo, bLo)); // the segment's lowest point
             int v = _verts.Count;
             // bottom follows the LOWEST the wall reaches at this cross-section, top the highest.
-            _verts.Add(new UnityEngine.Vector3(a.x, Mathf.Min(aLo, bottom) - 4f, a.y));
-            _verts.Add(new UnityEngine.Vector3(b.x, Mathf.Min(bLo, bottom) - 4f, b.y));
+            _verts.Add(new Vector3(a.x, Mathf.Min(aLo, bottom) - 4f, a.y));
+            _verts.Add(new Vector3(b.x, Mathf.Min(bLo, bottom) - 4f, b.y));
             // Each top corner takes the higher of its own end's ground and the midpoint's ground,
             // never below water level, plus the wall height. For example, an end at 35, a midpoint
             // at 38, water at 30 and a height of 10 give 48.
-            _verts.Add(new UnityEngine.Vector3(b.x, Mathf.Max(Mathf.Max(bHi, midHi2), waterLevelB) + height, b.y));
-            _verts.Add(new UnityEngine.Vector3(a.x, Mathf.Max(Mathf.Max(aHi, midHi2), waterLevelB) + height, a.y));
+            _verts.Add(new Vector3(b.x, Mathf.Max(Mathf.Max(bHi, midHi2), waterLevelB) + height, b.y));
+            _verts.Add(new Vector3(a.x, Mathf.Max(Mathf.Max(aHi, midHi2), waterLevelB) + height, a.y));
 
             // Synthetic base UVs (before scroll).
             float ua = (a.x + a.y) / 6f;
@@ -295,10 +295,10 @@ namespace BiomeBarrier
             // heights.
             float ub = (b.x + b.y) / 6f;
             float va = (height + 3f) / 6f;
-            _baseUv.Add(new UnityEngine.Vector2(ua, 0));
-            _baseUv.Add(new UnityEngine.Vector2(ub, 0));
-            _baseUv.Add(new UnityEngine.Vector2(ub, va));
-            _baseUv.Add(new UnityEngine.Vector2(ua, va));
+            _baseUv.Add(new Vector2(ua, 0));
+            _baseUv.Add(new Vector2(ub, 0));
+            _baseUv.Add(new Vector2(ub, va));
+            _baseUv.Add(new Vector2(ua, va));
 
             // Lower corners carry the distance fade and upper corners alpha 0, so the wall thins
             // toward its top and overall with distance.

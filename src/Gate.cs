@@ -231,7 +231,7 @@ namespace BiomeBarrier
             if (Time.time < _nextLog) return;
             _nextLog = Time.time + 5f;
             WorldGenerator wg = WorldGenerator.instance;
-            UnityEngine.Debug.Log("[BiomeBarrier] player inside locked biome at "
+            Debug.Log("[BiomeBarrier] player inside locked biome at "
                 + pos.ToString("F1") + " sector=" + sectorBiome + " generator=" + wg.GetBiome(pos)
                 + " terrain=" + Heightmap.FindBiome(pos) + " lockedMask=" + Gate.LockedMask);
         }
