@@ -168,7 +168,7 @@ namespace BiomeBarrier
             float wallH = CfgWallHeight.Value;
 
             // Only scan the cells inside the wall radius - never the whole world.
-            int reach = Mathf.CeilToInt((dist + 12f) / 12f) + 1;
+            int reach = Mathf.CeilToInt((dist + Gate.CellSize) / Gate.CellSize) + 1;
             // Window half-size in cells, using the same 12 m cell as the edge subdivision below.
             // With a wall distance of 40, ceil(52 / 12) = 5 plus 1 gives 6, so w = 13 and 169
             // cells are sampled.
@@ -206,13 +206,13 @@ namespace BiomeBarrier
                         // into four 3 m pieces, each its own quad.
                         float x = Gate.CellMin(cx + i + 1), z0 = Gate.CellMin(cz + j);
                         for (int s = 0; s < 4; s++)
-                            Seg(new Vector2(x, z0 + 12f * s / 4f), new Vector2(x, z0 + 12f * (s + 1) / 4f), center, dist, wallH);
+                            Seg(new Vector2(x, z0 + Gate.CellSize * s / 4f), new Vector2(x, z0 + Gate.CellSize * (s + 1) / 4f), center, dist, wallH);
                     }
                     if (j < w - 1 && me != _grid[(j + 1) * w + i])
                     {
                         float z = Gate.CellMin(cz + j + 1), x0 = Gate.CellMin(cx + i);
                         for (int s = 0; s < 4; s++)
-                            Seg(new Vector2(x0 + 12f * s / 4f, z), new Vector2(x0 + 12f * (s + 1) / 4f, z), center, dist, wallH);
+                            Seg(new Vector2(x0 + Gate.CellSize * s / 4f, z), new Vector2(x0 + Gate.CellSize * (s + 1) / 4f, z), center, dist, wallH);
                     }
                 }
 
