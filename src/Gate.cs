@@ -286,14 +286,14 @@ namespace BiomeBarrier
                 {
                     _nextExpel = Time.time + 1f;
                     LogInside(pos, current);
-                    Vector3 out_;
-                    if (Gate.FindNearestOpen(pos, 400f, out out_))
+                    Vector3 open;
+                    if (Gate.FindNearestOpen(pos, 400f, out open))
                     {
-                        body.position = out_;
-                        player.transform.position = out_;
+                        body.position = open;
+                        player.transform.position = open;
                         body.linearVelocity = Vector3.zero;
-                        _safe = out_; _haveSafe = true;
-                        BarrierSounds.PlayHit(out_ + Vector3.up * 1f);
+                        _safe = open; _haveSafe = true;
+                        BarrierSounds.PlayHit(open + Vector3.up * 1f);
                         BiomeBarrierPlugin.Msg("The barrier rejects you from the " + Gate.FriendlyName(current) + ".");
                     }
                     else
