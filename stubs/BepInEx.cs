@@ -97,11 +97,9 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(definition, description)
         {
-            DefaultValue = defaultValue;
             _value = Clamp(defaultValue);
         }
 
-        public T DefaultValue { get; }
         public event EventHandler SettingChanged;
 
         public T Value

@@ -55,8 +55,6 @@ namespace UnityEngine
 
     public class Texture : Object
     {
-        public int width { get; protected set; }
-        public int height { get; protected set; }
         public TextureWrapMode wrapMode;
         public FilterMode filterMode;
     }
@@ -64,12 +62,9 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         private Color32[] _pixels;
-        public TextureFormat format { get; }
-        public bool mipChain { get; }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            this.width = width; this.height = height; format = textureFormat; this.mipChain = mipChain;
             _pixels = new Color32[width * height];
         }
 
